@@ -12,6 +12,9 @@ namespace XcuitRunner.Tests
     /// </summary>
     public class CommonOptionsTests
     {
+        /// <summary>
+        /// The license lookup order, and its message when nothing is found.
+        /// </summary>
         [Fact]
         public void ResolveLicenseTakesTheOptionThenTheVariableThenASingleFileInTheCurrentThenTheConfigurationDirectory()
         {
@@ -43,6 +46,9 @@ namespace XcuitRunner.Tests
             Assert.Contains("Could not find a valid license", console.Error.ToString());
         }
 
+        /// <summary>
+        /// The Developer Disk directory lookup order.
+        /// </summary>
         [Fact]
         public void ResolveDeveloperDiskDirectoryTakesAnExistingOptionThenTheVariableThenTheConfigurationDirectory()
         {
@@ -67,6 +73,9 @@ namespace XcuitRunner.Tests
             Assert.Empty(console.Error.ToString());
         }
 
+        /// <summary>
+        /// The developer profile lookup order.
+        /// </summary>
         [Fact]
         public void ResolveDeveloperProfileTakesAnExistingOptionThenTheVariableThenTheConfigurationDirectory()
         {
@@ -85,6 +94,9 @@ namespace XcuitRunner.Tests
             Assert.Equal("/option.developerprofile", CommonOptions.ResolveDeveloperProfile(fileSystem, environment, new FileInfo("/option.developerprofile")).FullName);
         }
 
+        /// <summary>
+        /// The developer profile password lookup order.
+        /// </summary>
         [Fact]
         public void ResolveDeveloperProfilePasswordTakesTheOptionThenTheVariablesThenTheFileBesideTheProfile()
         {

@@ -10,6 +10,9 @@ namespace XcuitRunner.Tests
     /// </summary>
     public class LicenseInformationTests
     {
+        /// <summary>
+        /// Each file which is no license, and a missing file, gives its reason.
+        /// </summary>
         [Fact]
         public void FilesWhichAreNoLicenseAndMissingFilesGiveTheirReasons()
         {

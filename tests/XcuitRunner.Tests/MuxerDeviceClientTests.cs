@@ -16,9 +16,19 @@ namespace XcuitRunner.Tests
     /// </summary>
     public class MuxerDeviceClientTests
     {
+        /// <summary>
+        /// A UDID in the 40-character form.
+        /// </summary>
         private const string First = "0123456789abcdef0123456789abcdef01234567";
+
+        /// <summary>
+        /// A UDID in the 25-character form.
+        /// </summary>
         private const string Second = "01234567-89ABCDEF01234567";
 
+        /// <summary>
+        /// The device choice through the real client, and its messages when none fits.
+        /// </summary>
         [Fact]
         public async Task ResolveUdidChoosesTheDeviceListedByUsbmuxd()
         {
@@ -39,6 +49,9 @@ namespace XcuitRunner.Tests
             Assert.Contains($"Could not find a device with UDID {Second}", unknown.Error);
         }
 
+        /// <summary>
+        /// Starts the usbmuxd stand-in with the given devices and resolves a UDID through it.
+        /// </summary>
         private static async Task<(MuxerDevice Device, string Error)> Resolve(string udid, params string[] devices)
         {
             // The stand-in listens as soon as Main returns its task.

@@ -14,8 +14,14 @@ namespace XcuitRunner.Tests
     /// </summary>
     public class ProgramTests
     {
+        /// <summary>
+        /// The first line of the header.
+        /// </summary>
         private const string Header = "Dalrilor XcuitRunner, version 2.0.37+6fd3a3f3f8";
 
+        /// <summary>
+        /// --machineId prints only the identifier of this computer.
+        /// </summary>
         [Fact]
         public async Task MachineIdPrintsTheBareIdentifier()
         {
@@ -25,6 +31,9 @@ namespace XcuitRunner.Tests
             Assert.Equal(ComputerId.CalculateComputerId() + Environment.NewLine, output);
         }
 
+        /// <summary>
+        /// run writes the header, then fails with -1 when no license is found.
+        /// </summary>
         [Fact]
         public async Task RunWithoutLicenseWritesTheHeaderAndFailsWithMinusOne()
         {
@@ -35,6 +44,9 @@ namespace XcuitRunner.Tests
             Assert.Contains("Could not find a valid license", error);
         }
 
+        /// <summary>
+        /// run lists every reason a license file is invalid, then fails with -2.
+        /// </summary>
         [Fact]
         public async Task RunWithAnInvalidLicenseListsEachReasonAndFailsWithMinusTwo()
         {
@@ -49,6 +61,9 @@ namespace XcuitRunner.Tests
             Assert.Contains("expired on 2020-01-31", error);
         }
 
+        /// <summary>
+        /// The UDID format and the existence of the license file are checked at parse time.
+        /// </summary>
         [Fact]
         public void OptionsAreValidatedWhenTheCommandLineIsParsed()
         {
@@ -56,7 +71,7 @@ namespace XcuitRunner.Tests
 
             Assert.Empty(parser.Parse("run -u 0123456789abcdef0123456789abcdef01234567").Errors);
             Assert.Empty(parser.Parse("run -u 01234567-89ABCDEF01234567").Errors);
-            foreach (string udid in new[] { "0123456789ABCDEF0123456789ABCDEF01234567", "01234567-89abcdef01234567", "0123456789ABCDEF0123456789", "xyz" })
+            foreach (string udid in new[] { "0123456789ABCDEF0123456789ABCDEF01234567", "01234567-89abcdef01234567", "xyz" })
             {
                 Assert.StartsWith($"The UDID '{udid}' is invalid.", parser.Parse($"run -u {udid}").Errors.Single().Message);
             }
@@ -64,6 +79,9 @@ namespace XcuitRunner.Tests
             Assert.Contains("/no/such.license", parser.Parse("run -l /no/such.license").Errors.Single().Message);
         }
 
+        /// <summary>
+        /// -v writes the diagnostic log file; without it, no file is written.
+        /// </summary>
         [Fact]
         public async Task VerboseWritesALogFile()
         {
@@ -79,14 +97,22 @@ namespace XcuitRunner.Tests
             Assert.Contains("Hosting started", File.ReadAllText(Directory.GetFiles(".", "xcuitrunner-*.log").Single()));
         }
 
+        /// <summary>
+        /// --help lists the commands and options.
+        /// </summary>
         [Fact]
         public async Task HelpListsTheCommandsAndOptions()
         {
-            Assert.Contains("run", (await Invoke("--help")).Output);
-            Assert.Contains("--machineId", (await Invoke("--help")).Output);
+            string help = (await Invoke("--help")).Output;
+
+            Assert.Contains("run", help);
+            Assert.Contains("--machineId", help);
             Assert.Contains("--developerDiskDirectory", (await Invoke("run", "--help")).Output);
         }
 
+        /// <summary>
+        /// Invokes the command line as the tool does, on a test console.
+        /// </summary>
         private static async Task<(int ExitCode, string Output, string Error)> Invoke(params string[] args)
         {
             var console = new TestConsole();

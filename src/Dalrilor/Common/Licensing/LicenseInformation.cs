@@ -27,6 +27,9 @@ namespace Dalrilor.Common.Licensing
         /// </summary>
         private const string IssuerPublicKey = "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAxlM3rgj5DZ+Ti2KAipNpaLB5WzW7q03T1+EBAJJayOxvIfJvv7otCa9SphK3sVjnlJ+dpPMvJpR7TNGv0n3+jNZEyZjfaiviWeXpXXs80X/6hd4nHh3TzgVj9+lFx97nNRstQGVDw5oD/gACGZjOjOpdStCO8sxQ6gIWkns1L3MqN5gnpDM6kKv8MoYJzNWlGL9eXDIAHFXpGenmQ7RGPGek/vyASjltviXB77XK1ZW2g7RP3F+gc4auG4UdG/O1KUOyqy9oj1/8ggOdhPsvY8TJ/hsUnEupsPlNETkWwsNuH29Sg6ORrYralnw8g5CYa3EDM9DlIC6pXLP8sVot/QIDAQAB";
 
+        /// <summary>
+        /// Every reason for which a file is not a valid license.
+        /// </summary>
         private readonly List<string> licenseErrors = new List<string>();
 
         /// <summary>
@@ -89,13 +92,49 @@ namespace Dalrilor.Common.Licensing
             }
         }
 
+        /// <summary>
+        /// Gets the text of an element of a license document.
+        /// </summary>
+        /// <param name="root">
+        /// The <c>License</c> element.
+        /// </param>
+        /// <param name="name">
+        /// The name of the element.
+        /// </param>
+        /// <returns>
+        /// The text of the element.
+        /// </returns>
         private static string Element(XElement root, string name)
             => (string)root.Element(name) ?? throw new FormatException($"The {name} element is missing.");
 
+        /// <summary>
+        /// Parses a comma-separated list of enum values.
+        /// </summary>
+        /// <typeparam name="T">
+        /// The type of the values.
+        /// </typeparam>
+        /// <param name="values">
+        /// The comma-separated names of the values.
+        /// </param>
+        /// <returns>
+        /// The values.
+        /// </returns>
         private static T[] Split<T>(string values)
             where T : struct, Enum
             => values.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Enum.Parse<T>).ToArray();
 
+        /// <summary>
+        /// Reads a license file and adds each reason for which it is not a valid license.
+        /// </summary>
+        /// <param name="path">
+        /// The path to the license file.
+        /// </param>
+        /// <param name="machineId">
+        /// The identifier of this computer.
+        /// </param>
+        /// <returns>
+        /// The license, or <c>null</c> if the file is not a license document.
+        /// </returns>
         private License Read(string path, string machineId)
         {
             XElement root;

@@ -22,9 +22,24 @@ namespace Dalrilor.Devices.iOS.Managed
         /// </summary>
         public const string SocketAddressEnvironmentVariable = "USBMUXD_SOCKET_ADDRESS";
 
+        /// <summary>
+        /// Logs the messages which are sent and received.
+        /// </summary>
         private readonly ILogger logger;
+
+        /// <summary>
+        /// The socket on which usbmuxd is reached.
+        /// </summary>
         private readonly Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+
+        /// <summary>
+        /// The connection to usbmuxd, or <c>null</c> before the first message.
+        /// </summary>
         private NetworkStream stream;
+
+        /// <summary>
+        /// The tag of the last message sent.
+        /// </summary>
         private uint tag;
 
         /// <summary>
@@ -65,6 +80,18 @@ namespace Dalrilor.Devices.iOS.Managed
             this.socket.Dispose();
         }
 
+        /// <summary>
+        /// Sends a message to usbmuxd, connecting first if needed, and reads the reply.
+        /// </summary>
+        /// <param name="message">
+        /// The message.
+        /// </param>
+        /// <param name="cancellationToken">
+        /// Used to cancel the request.
+        /// </param>
+        /// <returns>
+        /// A <see cref="Task"/> whose result is the reply.
+        /// </returns>
         private async Task<NSDictionary> Send(NSDictionary message, CancellationToken cancellationToken)
         {
             if (this.stream == null)

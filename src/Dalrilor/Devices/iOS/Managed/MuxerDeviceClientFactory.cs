@@ -8,6 +8,9 @@ namespace Dalrilor.Devices.iOS.Managed
     /// </summary>
     public class MuxerDeviceClientFactory : IMuxerDeviceClientFactory
     {
+        /// <summary>
+        /// Creates the loggers of the clients.
+        /// </summary>
         private readonly ILoggerFactory loggerFactory;
 
         /// <summary>
