@@ -586,7 +586,7 @@ namespace Dalrilor.Utilities
             context.Console.Out.WriteLine($"Using a license for {licenseInformation.Current.MachineId.ToString()} which expires on {licenseInformation.Current.Expires.ToString()}");
             context.Console.Out.WriteLine();
 
-            IMuxerDeviceClientFactory muxerDeviceClientFactory = (IMuxerDeviceClientFactory)host.Services.GetService(typeof(IMuxerDeviceClientFactory));
+            IMuxerDeviceClientFactory muxerDeviceClientFactory = host.Services.GetService<IMuxerDeviceClientFactory>();
             // The inner work is awaited inside the using block, so the muxer stays alive for all
             // of it and is disposed only once it has finished.
             using (IMuxerDeviceClient muxer = muxerDeviceClientFactory.Create())
