@@ -583,7 +583,7 @@ namespace Dalrilor.Utilities
 
             licenseInformation.EnsureLicensed(ApplicationType.XcuitRunner, DeviceType.Ios);
 
-            context.Console.Out.WriteLine($"Using a license for {licenseInformation.Current.MachineId.ToString()} which expires on {licenseInformation.Current.Expires.ToString()}");
+            context.Console.Out.WriteLine($"Using a license for {licenseInformation.Current.MachineId} which expires on {licenseInformation.Current.Expires}");
             context.Console.Out.WriteLine();
 
             IMuxerDeviceClientFactory muxerDeviceClientFactory = host.Services.GetService<IMuxerDeviceClientFactory>();
